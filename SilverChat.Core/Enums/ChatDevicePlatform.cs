@@ -1,0 +1,7 @@
+namespace SilverChat.Core.Enums;
+
+public enum ChatDevicePlatform
+{
+    Unknown,
+    Windows
+}

@@ -1,0 +1,7 @@
+namespace SilverChat.Core.Enums;
+
+public enum ChatMessageType
+{
+    Direct,
+    Group
+}

@@ -1,0 +1,8 @@
+namespace SilverChat.Core.Enums;
+
+public enum GroupRole
+{
+    Owner,
+    Admin,
+    Member
+}
