@@ -96,13 +96,15 @@ public sealed class HostFixture : WebApplicationFactory<Program>, IAsyncLifetime
         return (await res.Content.ReadFromJsonAsync<Core.Dtos.UserGroupDetailDto>())!.Id;
     }
 
-    public Task<ChatMessage> SaveMessageAsync(Guid sender, Guid recipient, DateTime? sentAt = null) =>
+    /// <summary>Stores a direct message between two devices, or a group copy when a group is named.</summary>
+    public Task<ChatMessage> SaveMessageAsync(Guid sender, Guid recipient, DateTime? sentAt = null, Guid? userGroupId = null) =>
         CallAsync<IChatService, ChatMessage>(chat => chat.SaveMessageAsync(new ChatMessage
         {
-            ConversationId = IChatService.GetConversationId(sender, recipient),
+            ConversationId = userGroupId ?? IChatService.GetConversationId(sender, recipient),
             SenderDeviceId = sender,
             RecipientDeviceId = recipient,
-            MessageType = ChatMessageType.Direct,
+            UserGroupId = userGroupId,
+            MessageType = userGroupId is null ? ChatMessageType.Direct : ChatMessageType.Group,
             EncryptedPayload = "ciphertext",
             RatchetHeader = "header",
             SenderLabel = "label",
