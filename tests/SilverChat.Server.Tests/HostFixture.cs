@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using SilverChat.Core.Dtos;
 using SilverChat.Core.Entities;
 using SilverChat.Core.Enums;
 using SilverChat.Core.Interfaces;
@@ -84,7 +85,7 @@ public sealed class HostFixture : WebApplicationFactory<Program>, IAsyncLifetime
     {
         var res = await As(owner).PostAsJsonAsync("/api/v1/contacts", new { contactUserId = contact });
         res.EnsureSuccessStatusCode();
-        return (await res.Content.ReadFromJsonAsync<Core.Dtos.ContactDto>())!.Id;
+        return (await res.Content.ReadFromJsonAsync<ContactDto>())!.Id;
     }
 
     /// <summary>A group of the owner and the given contacts of the owner.</summary>
@@ -93,7 +94,7 @@ public sealed class HostFixture : WebApplicationFactory<Program>, IAsyncLifetime
         foreach (var member in members) await AddContactAsync(owner, member);
         var res = await As(owner).PostAsJsonAsync("/api/v1/user-groups", new { name = "Group", contactUserIds = members });
         res.EnsureSuccessStatusCode();
-        return (await res.Content.ReadFromJsonAsync<Core.Dtos.UserGroupDetailDto>())!.Id;
+        return (await res.Content.ReadFromJsonAsync<UserGroupDetailDto>())!.Id;
     }
 
     /// <summary>Stores a direct message between two devices, or a group copy when a group is named.</summary>
