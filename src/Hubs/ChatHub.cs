@@ -370,18 +370,23 @@ public class ChatHub : Hub<IChatClient>
     }
 
     /// <summary>
-    /// Ask the reachability service to connect us with another peer
-    /// (<paramref name="remoteDeviceId"/>). Returns null if the caller is not
-    /// authenticated or no connect information is available.
+    /// Ask the reachability service to connect our <paramref name="deviceId"/> with another
+    /// peer (<paramref name="remoteDeviceId"/>). Returns null if the caller is not
+    /// authenticated, does not actively own <paramref name="deviceId"/>, or no connect
+    /// information is available.
     /// </summary>
-    public async Task<ExternalConnectInfo?> RequestExternalConnect(Guid remoteDeviceId)
+    public async Task<ExternalConnectInfo?> RequestExternalConnect(Guid deviceId, Guid remoteDeviceId)
     {
         var userId = GetUserId();
         if (userId == Guid.Empty) return null;
 
-        // The connect request carries no device id of the caller.
+        await using var db = await _dbFactory.CreateDbContextAsync();
+        var ownsDevice = await db.ChatDevices.AnyAsync(d =>
+            d.Id == deviceId && d.UserId == userId && d.IsActive);
+        if (!ownsDevice) return null;
+
         return await _reachability.RequestConnectAsync(
-            userId, Guid.Empty, remoteDeviceId, Context.ConnectionAborted);
+            userId, deviceId, remoteDeviceId, Context.ConnectionAborted);
     }
 
     public override async Task OnConnectedAsync()

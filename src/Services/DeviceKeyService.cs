@@ -97,13 +97,18 @@ public class DeviceKeyService(
     public async Task<KeyBundleResult?> GetKeyBundleForSessionAsync(Guid targetDeviceId, Guid requestingUserId)
     {
         await using var db = await dbFactory.CreateDbContextAsync();
+        await using var transaction = await db.Database.BeginTransactionAsync();
 
         // Inactive or unknown devices yield null, the same as a device with no bundle.
         var targetDevice = await db.ChatDevices.FirstOrDefaultAsync(cd => cd.Id == targetDeviceId && cd.IsActive);
         if (targetDevice is null)
             return null;
 
-        var bundle = await db.DeviceKeyBundles.FirstOrDefaultAsync(b => b.DeviceId == targetDeviceId);
+        // The row lock holds a concurrent pop or replenish for this device until this
+        // transaction ends, so both never start from the same stored lists.
+        var bundle = await db.DeviceKeyBundles
+            .FromSql($"SELECT * FROM \"DeviceKeyBundles\" WHERE \"DeviceId\" = {targetDeviceId} FOR UPDATE")
+            .FirstOrDefaultAsync();
         if (bundle is null)
             return null;
 
@@ -134,6 +139,7 @@ public class DeviceKeyService(
             // The pop is saved before returning so the same one-time key is not given out twice by
             // later calls.
             await db.SaveChangesAsync();
+            await transaction.CommitAsync();
 
             // Example: with 10 keys stored, one pop leaves 9, which is below the threshold and
             // logs.
@@ -170,10 +176,12 @@ public class DeviceKeyService(
             throw new ArgumentException("Prekey ID and public key counts must match.");
 
         await using var db = await dbFactory.CreateDbContextAsync();
+        await using var transaction = await db.Database.BeginTransactionAsync();
 
         // Filtering on the owning user makes another user's device look the same as a missing
-        // bundle.
+        // bundle. The row lock keeps a concurrent pop from being undone by this write.
         var bundle = await db.DeviceKeyBundles
+            .FromSql($"SELECT * FROM \"DeviceKeyBundles\" WHERE \"DeviceId\" = {deviceId} FOR UPDATE")
             .Include(b => b.ChatDevice)
             .FirstOrDefaultAsync(b => b.DeviceId == deviceId && b.ChatDevice.UserId == userId);
 
@@ -193,6 +201,7 @@ public class DeviceKeyService(
         bundle.UpdatedAt = DateTime.UtcNow;
 
         await db.SaveChangesAsync();
+        await transaction.CommitAsync();
 
         logger.LogInformation("Replenished {Count} one-time prekeys for chat device {DeviceId} (total: {Total})",
             prekeyIds.Count, deviceId, existingIds.Count);

@@ -167,16 +167,19 @@ public class HubTests(HostFixture host) : IClassFixture<HostFixture>, IAsyncLife
     public async Task ExternalEndpointIsHandedOutUntilUnregisteredOrDisconnected()
     {
         var (alice, bob) = (await UserAsync(), await UserAsync());
-        Task<ExternalConnectInfo?> Connect() => bob.Hub.InvokeAsync<ExternalConnectInfo?>("RequestExternalConnect", alice.Device);
+        Task<ExternalConnectInfo?> Connect(Guid? from = null) =>
+            bob.Hub.InvokeAsync<ExternalConnectInfo?>("RequestExternalConnect", from ?? bob.Device, alice.Device);
 
         await alice.Hub.InvokeAsync("RegisterExternalEndpoint", alice.Device, 5000);
         var registered = await Connect();
+        var fromForeignDevice = await Connect(alice.Device);
         await alice.Hub.InvokeAsync("UnregisterExternalEndpoint", alice.Device);
         var unregistered = await Connect();
         await alice.Hub.InvokeAsync("RegisterExternalEndpoint", alice.Device, 5001);
         await alice.Hub.StopAsync();
 
         Assert.Equal((alice.Device, 5000), (registered!.DeviceId, registered.Port));
+        Assert.Null(fromForeignDevice);
         Assert.Null(unregistered);
         for (var i = 0; i < 50 && await Connect() is not null; i++) await Task.Delay(100);
         Assert.Null(await Connect());

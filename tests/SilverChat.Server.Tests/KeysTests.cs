@@ -48,6 +48,24 @@ public class KeysTests(HostFixture host) : IClassFixture<HostFixture>
     }
 
     [Fact]
+    public async Task ConcurrentFetchesAndReplenishesHandOutEachPrekeyOnceAndLoseNone()
+    {
+        var owner = Guid.NewGuid();
+        var device = await host.NewDeviceAsync(owner, [.. Enumerable.Range(1, 10).Select(id => (uint)id)]);
+        var peer = host.As(Guid.NewGuid());
+
+        var fetches = Enumerable.Range(0, 10).Select(_ => peer.GetFromJsonAsync<KeyBundleResult>($"/api/v1/chat/keys/{device}")).ToArray();
+        var replenishes = Enumerable.Range(11, 5).Select(id => host.As(owner).PostAsJsonAsync($"/api/v1/chat/keys/{device}/prekeys",
+            new { prekeyIds = new[] { (uint)id }, prekeyPublics = new[] { "k" } })).ToArray();
+        await Task.WhenAll(replenishes);
+        var handedOut = (await Task.WhenAll(fetches)).Select(bundle => bundle!.OneTimePrekeyId);
+        var count = await host.As(owner).GetFromJsonAsync<JsonElement>($"/api/v1/chat/keys/{device}/prekeys/count");
+
+        Assert.Equal(10, handedOut.Distinct().Count());
+        Assert.Equal(5, count.GetProperty("prekeyCount").GetInt32());
+    }
+
+    [Fact]
     public async Task ReplenishAppendsPrekeysOnlyToOwnDevice()
     {
         var owner = Guid.NewGuid();
