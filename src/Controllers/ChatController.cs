@@ -163,13 +163,11 @@ public class ChatController : ControllerBase
     {
         // The caller may read the history only if the conversation contains at least
         // one message sent by or addressed to one of the caller's active devices.
-        var db = await _dbFactory.CreateDbContextAsync();
-        // Disposes the context when the method returns, after the history has been fetched.
-        await using var rows = db;
+        await using var db = await _dbFactory.CreateDbContextAsync();
 
         // The id list is materialised first so the Contains calls below become an IN-style filter
         // in a single query.
-        var callerDeviceIds = await rows.ChatDevices
+        var callerDeviceIds = await db.ChatDevices
             .Where(d => d.UserId == CurrentUserId && d.IsActive)
             .Select(d => d.Id)
             .ToListAsync();
@@ -178,7 +176,7 @@ public class ChatController : ControllerBase
         // conversation with no messages involving the caller's active devices always yields
         // Forbid, and so does a caller with no active devices, because the Contains checks then
         // match nothing.
-        var participates = await rows.ChatMessages.AnyAsync(m =>
+        var participates = await db.ChatMessages.AnyAsync(m =>
             m.ConversationId == conversationId
             && (callerDeviceIds.Contains(m.SenderDeviceId)
                 || (m.RecipientDeviceId.HasValue && callerDeviceIds.Contains(m.RecipientDeviceId.Value))));
@@ -279,10 +277,9 @@ public class ChatController : ControllerBase
     [HttpGet("user-groups/{groupId:guid}/devices")]
     public async Task<IActionResult> GetUserGroupDevices(Guid groupId)
     {
-        var db = await _dbFactory.CreateDbContextAsync();
-        await using var rows = db;
+        await using var db = await _dbFactory.CreateDbContextAsync();
 
-        var isMember = await rows.UserGroupMembers.AnyAsync(m =>
+        var isMember = await db.UserGroupMembers.AnyAsync(m =>
             m.GroupId == groupId
             && m.UserId == CurrentUserId
             && m.LeftAt == null);
@@ -290,9 +287,9 @@ public class ChatController : ControllerBase
             return Forbid();
 
         // Pair each candidate device with its owning user id.
-        var candidateDevices = await rows.ChatDevices
+        var candidateDevices = await db.ChatDevices
             .Where(d => d.IsActive
-                && rows.UserGroupMembers.Any(m =>
+                && db.UserGroupMembers.Any(m =>
                     m.GroupId == groupId
                     && m.UserId == d.UserId
                     && m.LeftAt == null))

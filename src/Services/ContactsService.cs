@@ -27,7 +27,7 @@ public class ContactsService : IContactsService
                     .OrderByDescending(d => d.LastSeenAt ?? d.CreatedAt)
                     .Select(d => (Guid?)d.Id).FirstOrDefault(),
                 LastSeenAt = db.ChatDevices.Where(d => d.UserId == c.ContactUserId && d.IsActive)
-                    .Max(d => (DateTime?)d.LastSeenAt)
+                    .Max(d => d.LastSeenAt)
             })
             .ToListAsync();
 
