@@ -189,24 +189,24 @@ public class ChatController : ControllerBase
     }
 
     // -----------------------------------------------------------------------
-    // Group chat history (legacy — network group chats removed in Phase D5)
+    // Group chat history (legacy — network group chats removed)
     // -----------------------------------------------------------------------
 
     /// <summary>
-    /// Deprecated. Network-group chats were removed in D5; use
+    /// Deprecated. Network-group chats were removed; use
     /// <c>GET /api/v1/chat/user-groups/{groupId}/history</c> instead.
     /// Returns HTTP 410 Gone.
     /// </summary>
-    [Obsolete("Network-group chats were deprecated in Phase D5. Use GET /api/v1/chat/user-groups/{groupId}/history.")]
+    [Obsolete("Network-group chats were deprecated. Use GET /api/v1/chat/user-groups/{groupId}/history.")]
     [HttpGet("groups/{groupId:guid}/history")]
     public IActionResult GetGroupHistory(Guid groupId)
         => GoneDeprecatedGroupChat();
 
     /// <summary>
-    /// Deprecated. Network-group chats were removed in D5; use
+    /// Deprecated. Network-group chats were removed; use
     /// <c>GET /api/v1/chat/user-groups/{groupId}/devices</c> instead.
     /// </summary>
-    [Obsolete("Network-group chats were deprecated in Phase D5. Use GET /api/v1/chat/user-groups/{groupId}/devices.")]
+    [Obsolete("Network-group chats were deprecated. Use GET /api/v1/chat/user-groups/{groupId}/devices.")]
     [HttpGet("groups/{groupId:guid}/devices")]
     public IActionResult GetGroupDevices(Guid groupId)
         => GoneDeprecatedGroupChat();

@@ -37,17 +37,17 @@ public class ChatHub : Hub<IChatClient>
     }
 
     /// <summary>
-    /// DEPRECATED: The network-group pairwise fan-out path is gone (Phase D5).
+    /// DEPRECATED: The network-group pairwise fan-out path is gone.
     /// Use <see cref="SubscribeToUserGroup"/> for user-created groups instead.
     /// </summary>
-    [Obsolete("Network-group chats were deprecated in Phase D5. Use SubscribeToUserGroup for user-created groups.")]
+    [Obsolete("Network-group chats were deprecated. Use SubscribeToUserGroup for user-created groups.")]
     public Task SubscribeToChat(Guid groupId) => throw DeprecatedGroupChat();
 
     /// <summary>
-    /// DEPRECATED: The network-group pairwise fan-out path is gone (Phase D5).
+    /// DEPRECATED: The network-group pairwise fan-out path is gone.
     /// Use <see cref="UnsubscribeFromUserGroup"/> for user-created groups instead.
     /// </summary>
-    [Obsolete("Network-group chats were deprecated in Phase D5. Use UnsubscribeFromUserGroup for user-created groups.")]
+    [Obsolete("Network-group chats were deprecated. Use UnsubscribeFromUserGroup for user-created groups.")]
     public Task UnsubscribeFromChat(Guid groupId) => throw DeprecatedGroupChat();
 
     private static HubException DeprecatedGroupChat() =>
@@ -108,10 +108,10 @@ public class ChatHub : Hub<IChatClient>
     }
 
     /// <summary>
-    /// DEPRECATED: The legacy network-group pairwise fan-out path was removed in
-    /// Phase D5. Use <see cref="SendUserGroupMessage"/> for user-created groups.
+    /// DEPRECATED: The legacy network-group pairwise fan-out path was removed.
+    /// Use <see cref="SendUserGroupMessage"/> for user-created groups.
     /// </summary>
-    [Obsolete("Network-group chats were deprecated in Phase D5. Use SendUserGroupMessage for user-created groups.")]
+    [Obsolete("Network-group chats were deprecated. Use SendUserGroupMessage for user-created groups.")]
     public Task SendGroupMessage(
         Guid groupId,
         Guid senderDeviceId,
@@ -150,7 +150,7 @@ public class ChatHub : Hub<IChatClient>
         // ciphertext per device. We require the client to supply an envelope
         // for *exactly* the current active-member-device roster — any drift
         // (missing/extra/stale) is rejected so the client re-fetches the
-        // roster and resends with a consistent set (Phase D5L).
+        // roster and resends with a consistent set.
         var rosterRows = await db.ChatDevices
             .Where(d => d.IsActive && db.UserGroupMembers.Any(m =>
                 m.GroupId == userGroupId && m.UserId == d.UserId && m.LeftAt == null))
