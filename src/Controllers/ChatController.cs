@@ -5,6 +5,7 @@ using System.Security.Claims;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using SilverChat.Core.Dtos;
@@ -215,7 +216,7 @@ public class ChatController : ControllerBase
     {
         // 410 tells clients the route is permanently gone. The body points them at the user-groups
         // routes.
-        return StatusCode(410, new
+        return StatusCode(StatusCodes.Status410Gone, new
         {
             error  = "Network-group chats have been removed in Phase D5.",
             migration = "Use /api/v1/chat/user-groups/{groupId}/..."
